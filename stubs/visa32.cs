@@ -131,15 +131,15 @@ public class visa32
 
    public static int viScanf(int vi, string readFmt, StringBuilder arg)
    {
+      // %Nt reads up to and including the termination character, at most N characters.
+      Match count=Regex.Match(readFmt,@"^%(\d+)t$");
+      if (!count.Success)
+         return VI_ERROR_INV_FMT;
       Session session;
       string reply;
       int status=Read(vi,out session,out reply);
       if (status!=VI_SUCCESS)
          return status;
-      // %Nt reads up to and including the termination character, at most N characters.
-      Match count=Regex.Match(readFmt,@"^%(\d+)t$");
-      if (!count.Success)
-         return VI_ERROR_INV_FMT;
       int end=session.termCharEnabled ? reply.IndexOf((char)session.termChar) : -1;
       if (end>=0)
          reply=reply.Substring(0,end+1);
