@@ -407,19 +407,28 @@ public class VisaExample : System.Windows.Forms.Form
          MessageBox.Show("Incorrect address; check address","VISAExample");
          addrType.Text="GPIB0::22";
          addrType.Refresh();
+         if (Globls.connected)
+         {
+           Globls.errorStatus=visa32.viClose(Globls.vi);
+           Globls.errorStatus=visa32.viClose(Globls.videfaultRM);
+         }
          Globls.connected=false;
          return false;
        }
 
       // If opened, close and then reopen
        if (Globls.connected)
+       {
          Globls.errorStatus=visa32.viClose(Globls.vi);
+         Globls.errorStatus=visa32.viClose(Globls.videfaultRM);
+       }
 
       Globls.errorStatus= visa32.viOpenDefaultRM(out Globls.videfaultRM);
 	 // "::INSTR" is appended to form the resource name, so "GPIB0::22" becomes "GPIB0::22::INSTR".
 	 Globls.errorStatus= visa32.viOpen(Globls.videfaultRM,addrType.Text.ToUpper()+"::INSTR",0,0,out Globls.vi);
 	 if (Globls.errorStatus < 0)
        {
+         Globls.errorStatus=visa32.viClose(Globls.videfaultRM);
          MessageBox.Show("Unable to Open port; check address","VISAExample");
          addrType.Text="GPIB0::22";
          addrType.Refresh();
@@ -437,6 +446,8 @@ public class VisaExample : System.Windows.Forms.Form
 		// The connection counts only if the ID reply contains the model string.
 		if (msg.IndexOf("3458A")<0)
 		{
+         Globls.errorStatus=visa32.viClose(Globls.vi);
+         Globls.errorStatus=visa32.viClose(Globls.videfaultRM);
         MessageBox.Show("Incorrect instrument addressed; use the correct address.","VISAExample");
          addrType.Text="GPIB0::22";
          addrType.Refresh();
